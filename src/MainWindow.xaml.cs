@@ -770,7 +770,8 @@ namespace SWFWUpdater
                 var myProcess = Process.Start(myProcessStart);
                 _trace.LogMsg("ProcessID: " + myProcess.Id);
 
-                return MyWaitForExit(myProcess);
+                // msiexec exits with 0 on success, 3010 on success that needs a reboot
+                return MyWaitForExit(myProcess) && (myProcess.ExitCode == 0 || myProcess.ExitCode == 3010);
             }
             catch (Exception ex)
             {
