@@ -1136,7 +1136,7 @@ namespace SWFWUpdater
             var printerCommunicating = false;
             while (RetryCommunication-- > 0)
             {
-                printerCommunicating = IsPrinterCommunicating(PrinterList[0]);
+                printerCommunicating = PrinterList.Count == 0 || IsPrinterCommunicating(PrinterList[0]);   // no printer given: nothing is sent to one
                 if (printerCommunicating)
                     break;
                 Thread.Sleep(50);
