@@ -548,6 +548,7 @@ namespace SWFWUpdater
                     catch (Exception e)
                     {
                         _trace.LogError("Exception: " + e.Message);
+                        throw new Exception(myStringHandler.GetString("ErrUpdatingSW"));
                     }
                 }
 
@@ -624,6 +625,7 @@ namespace SWFWUpdater
                     catch (Exception e)
                     {
                         _trace.LogError("Exception unzipping printer driver: " + e.Message);
+                        throw new Exception(myStringHandler.GetString("ErrUpdatingPrinterDriver"));
                     }
                 }
 
@@ -902,6 +904,7 @@ namespace SWFWUpdater
                         catch (Exception e)
                         {
                             _trace.LogError("Exception unzipping FW update: " + e.Message);
+                            throw new Exception(myStringHandler.GetString("ErrUpdatingFW"));
                         }
                     }
                     fRet = true;
