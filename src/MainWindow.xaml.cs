@@ -984,6 +984,8 @@ namespace SWFWUpdater
             UpdateProgressBar.Value = 100;
             if (swUpdateError)
                 UpdateMessage.Text = UpdateProgressBarText.Text = myStringHandler.GetString("ErrUpdatingSW");
+            else if (e.Error != null)
+                UpdateMessage.Text = UpdateProgressBarText.Text = e.Error.Message;
             else
                 UpdateMessage.Text = UpdateProgressBarText.Text = myStringHandler.GetString("UpdateComplete");
             Topmost = false;
