@@ -541,9 +541,11 @@ namespace SWFWUpdater
                     try
                     {
                         _trace.LogMsg("Unzipping SW Update to " + unzipDir);
-                        ZipInputStream zipInputStream = new ZipInputStream(File.OpenRead(newSoftwareFile));
-                        FastZip fz = new FastZip();
-                        fz.ExtractZip(newSoftwareFile, unzipDir, string.Empty);
+                        using (ZipInputStream zipInputStream = new ZipInputStream(File.OpenRead(newSoftwareFile)))
+                        {
+                            FastZip fz = new FastZip();
+                            fz.ExtractZip(newSoftwareFile, unzipDir, string.Empty);
+                        }
                     }
                     catch (Exception e)
                     {
@@ -618,9 +620,11 @@ namespace SWFWUpdater
                     try
                     {
                         _trace.LogMsg("Unzipping Printer Driver Update to " + unzipDir);
-                        var zipInputStream = new ZipInputStream(File.OpenRead(newPrinterDriverkFile));
-                        var fz = new FastZip();
-                        fz.ExtractZip(newPrinterDriverkFile, unzipDir, string.Empty);
+                        using (var zipInputStream = new ZipInputStream(File.OpenRead(newPrinterDriverkFile)))
+                        {
+                            var fz = new FastZip();
+                            fz.ExtractZip(newPrinterDriverkFile, unzipDir, string.Empty);
+                        }
                     }
                     catch (Exception e)
                     {
@@ -897,9 +901,11 @@ namespace SWFWUpdater
                         try
                         {
                             _trace.LogMsg("Unzipping FW Update to " + unzipDir);
-                            var zipInputStream = new ZipInputStream(File.OpenRead(fwFile));
-                            var fz = new FastZip();
-                            fz.ExtractZip(fwFile, unzipDir, string.Empty);
+                            using (var zipInputStream = new ZipInputStream(File.OpenRead(fwFile)))
+                            {
+                                var fz = new FastZip();
+                                fz.ExtractZip(fwFile, unzipDir, string.Empty);
+                            }
                         }
                         catch (Exception e)
                         {
