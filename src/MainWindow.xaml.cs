@@ -31,7 +31,7 @@ namespace SWFWUpdater
         private readonly BackgroundWorker backgroundWorkerProgressBar = new BackgroundWorker();
         private string _softwareUpdatePath;
         private bool _fUpdating;
-        private bool _fDownloading;
+        private volatile bool _fDownloading;
         private bool _fDriverUpdated;
 
         public string UpdateLink { get; set; }
