@@ -257,26 +257,24 @@ namespace SWFWUpdater
             {
                 if (FwVersionList.Count > 0)
                 {
-                    var list = 0;
-                    foreach(var fwVersion in FwVersionList)
+                    var printerIndex = 0;
+                    foreach(var fwVersionInstalled in FwVersionList)
                     {
-                        var fwVersionInstalled = fwVersion;
+                        var fwVersionToUpdate = _webUpdate.FirmwareUpdateVersion;
+                        var fwUpdateFile = _webUpdate.FirmwareUpdateFile;
 
-                        var fwVersionstoUpdate = _webUpdate.FirmwareUpdateVersion;
-                        var fwUpdatefilestoUpdate = _webUpdate.FirmwareUpdateFile;
-
-                        var pgaVersionInstalled = PgaVersionList[list];
+                        var pgaVersionInstalled = PgaVersionList[printerIndex];
                         var pgaVersionToUpdate = _webUpdate.FirmwareUpdateVersionPGA;
 
                         var fwVersionInstalledAsDbl = VersionAsDouble(fwVersionInstalled);
-                        var fwVersionUpdateAsDbl = VersionAsDouble(fwVersionstoUpdate);
+                        var fwVersionUpdateAsDbl = VersionAsDouble(fwVersionToUpdate);
 
                         _trace.LogMsg("Current FW Version: " + fwVersionInstalled + String.Format(" ({0})", pgaVersionInstalled));
-                        _trace.LogMsg("Update FW Version: " + fwVersionstoUpdate + String.Format(" ({0})", pgaVersionToUpdate));
+                        _trace.LogMsg("Update FW Version: " + fwVersionToUpdate + String.Format(" ({0})", pgaVersionToUpdate));
 
                         // Do not update if the file name is empty (base case).
                         // Next, update if the fw version or pga version needs to be updated
-                        if ((!String.IsNullOrEmpty(fwVersionstoUpdate)) && (DoesFWNeedUpdating(fwVersionInstalled, fwVersionstoUpdate) || (pgaVersionInstalled < pgaVersionToUpdate)))
+                        if ((!String.IsNullOrEmpty(fwVersionToUpdate)) && (DoesFWNeedUpdating(fwVersionInstalled, fwVersionToUpdate) || (pgaVersionInstalled < pgaVersionToUpdate)))
                         {
                             UpdateMessage.Inlines.Add("\n");
                             UpdateMessage.Inlines.Add(new Bold(new Run(myStringHandler.GetString("FWUpdateAvail") + "\n")));
@@ -285,10 +283,10 @@ namespace SWFWUpdater
                             if (fwVersionInstalledAsDbl < fwVersionUpdateAsDbl)
                             {
                                 UpdateMessage.Inlines.Add(new Run(String.Format("{0}: ", myStringHandler.GetString("UpdateVersion"))));
-                                UpdateMessage.Inlines.Add(new Run(String.Format("{0}", fwVersionstoUpdate)) { Foreground = Brushes.Red });
+                                UpdateMessage.Inlines.Add(new Run(String.Format("{0}", fwVersionToUpdate)) { Foreground = Brushes.Red });
                             }
                             else
-                                UpdateMessage.Inlines.Add(new Run(String.Format("{0}: {1}", myStringHandler.GetString("UpdateVersion"), fwVersionstoUpdate)));
+                                UpdateMessage.Inlines.Add(new Run(String.Format("{0}: {1}", myStringHandler.GetString("UpdateVersion"), fwVersionToUpdate)));
 
                             if (pgaVersionInstalled < pgaVersionToUpdate)
                                 UpdateMessage.Inlines.Add(new Run(String.Format(" ({0})\n", pgaVersionToUpdate)) { Foreground = Brushes.Red });
@@ -303,7 +301,7 @@ namespace SWFWUpdater
 
                             fwUpdateNeeded = true;
                             if (FwUpdateFileList != null)
-                                FwUpdateFileList.Add(fwUpdatefilestoUpdate);
+                                FwUpdateFileList.Add(fwUpdateFile);
                             else
                                 _trace.LogError("FwUpdateFileList null!");
                         }
@@ -319,7 +317,7 @@ namespace SWFWUpdater
                                 _trace.LogError("FwUpdateFileList null!");
                         }
 
-                        list++;
+                        printerIndex++;
                     }
                 }
             }
