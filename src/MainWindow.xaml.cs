@@ -157,8 +157,8 @@ namespace SWFWUpdater
             {
                 foreach (var printer in PrinterList)
                     _trace.LogMsg("##  Printer: " + printer);
-                foreach (var printer in FwVersionList)
-                    _trace.LogMsg("##  FW Current Version: " + printer);
+                foreach (var fwVersion in FwVersionList)
+                    _trace.LogMsg("##  FW Current Version: " + fwVersion);
             }
 
             _trace.LogMsg("##  Quick Check Mode: " + QuickCheck.ToString());
