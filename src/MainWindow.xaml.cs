@@ -679,13 +679,13 @@ namespace SWFWUpdater
 
         private void UpdateFirmwareAndPga()
         {
-            var list = 0;
+            var printerIndex = 0;
             string unzipDir;
 
-            var fwFileName = _webUpdate.FirmwareUpdateVersion;
+            var fwUpdateVersion = _webUpdate.FirmwareUpdateVersion;
             var pgaVersionThisFile = _webUpdate.FirmwareUpdateVersionPGA;
 
-            if (String.IsNullOrEmpty(fwFileName))
+            if (String.IsNullOrEmpty(fwUpdateVersion))
             {
                 _trace.LogMsg("No update FW version - can't update");
                 return;
@@ -697,37 +697,37 @@ namespace SWFWUpdater
                 int finalProgress;
                 int secondsToUpdate;
 
-                foreach (var fleUpdatefile in FwUpdateFileList)
+                foreach (var fwUpdateFile in FwUpdateFileList)
                 {
                     // only update FW and PGA if file name exists
-                    if (!String.IsNullOrEmpty(fleUpdatefile))
+                    if (!String.IsNullOrEmpty(fwUpdateFile))
                     {
-                        var instFwVer = FwVersionList[list];
-                        var instPgaVer = PgaVersionList[list];
+                        var instFwVer = FwVersionList[printerIndex];
+                        var instPgaVer = PgaVersionList[printerIndex];
 
                         if (instPgaVer < pgaVersionThisFile)
                         {
                             startProgress = 15;
                             secondsToUpdate = 45;
                             // PGA (brn) files are sent first; leave room for fzp files if FW needs updating too.
-                            if (DoesFWNeedUpdating(instFwVer, fwFileName))
+                            if (DoesFWNeedUpdating(instFwVer, fwUpdateVersion))
                                 finalProgress = 75;
                             else
                                 finalProgress = 95;
 
                             foreach (string thisFile in Directory.GetFiles(unzipDir))
                             {
-                                var ext2 = Path.GetExtension(thisFile);
-                                if (ext2 != null && ext2.ToLower().Contains("brn"))
+                                var ext = Path.GetExtension(thisFile);
+                                if (ext != null && ext.ToLower().Contains("brn"))
                                 {
                                     _trace.LogMsg("Sending PGA Update file(s) " + thisFile);
-                                    if (!SendFWUpdate(thisFile, PrinterList[list], "PGA " + pgaVersionThisFile, startProgress, finalProgress, secondsToUpdate))
+                                    if (!SendFWUpdate(thisFile, PrinterList[printerIndex], "PGA " + pgaVersionThisFile, startProgress, finalProgress, secondsToUpdate))
                                         throw new Exception(myStringHandler.GetString("ErrUpdatingFW"));
                                 }
                             }
                         }
 
-                        if (DoesFWNeedUpdating(instFwVer, fwFileName))
+                        if (DoesFWNeedUpdating(instFwVer, fwUpdateVersion))
                         {
                             foreach (string thisFile in Directory.GetFiles(unzipDir))
                             {
@@ -739,17 +739,17 @@ namespace SWFWUpdater
                                 finalProgress = 95;
                                 secondsToUpdate = 15;
 
-                                var ext2 = Path.GetExtension(thisFile);
-                                if (ext2 != null && ext2.ToLower().Contains("fzp"))
+                                var ext = Path.GetExtension(thisFile);
+                                if (ext != null && ext.ToLower().Contains("fzp"))
                                 {
                                     _trace.LogMsg("Sending FW Update file(s) " + thisFile);
-                                    if (!SendFWUpdate(thisFile, PrinterList[list], fwFileName, startProgress, finalProgress, secondsToUpdate))
+                                    if (!SendFWUpdate(thisFile, PrinterList[printerIndex], fwUpdateVersion, startProgress, finalProgress, secondsToUpdate))
                                         throw new Exception(myStringHandler.GetString("ErrUpdatingFW"));
                                 }
                             }
                         }
                     }
-                    list++;
+                    printerIndex++;
                 }
             }
         }
