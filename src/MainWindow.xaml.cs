@@ -569,7 +569,7 @@ namespace SWFWUpdater
 
         private void UpdatePrinterDriver()
         {
-            var newPrinterDriverkFile = "";
+            var newPrinterDriverFile = "";
             var unzipDir = "";
             Version currentPrinterDriverVersion;
             Version updatePrinterDriverVersion;
@@ -595,22 +595,22 @@ namespace SWFWUpdater
                 {
                     client.Proxy = WebRequest.GetSystemWebProxy();
                     backgroundWorkerRunUpdate.ReportProgress(20, myStringHandler.GetString("DriverDownloadingUpdate"));
-                    var wiaFileLocation = UpdateLink.Replace(Path.GetFileName(UpdateLink), _webUpdate.PrinterDriverUpdateFile);
-                    newPrinterDriverkFile = Path.GetTempPath() + _webUpdate.PrinterDriverUpdateFile;
+                    var driverFileLocation = UpdateLink.Replace(Path.GetFileName(UpdateLink), _webUpdate.PrinterDriverUpdateFile);
+                    newPrinterDriverFile = Path.GetTempPath() + _webUpdate.PrinterDriverUpdateFile;
                     try
                     {
-                        _trace.LogMsg("Downloading Printer Driver Update from: " + wiaFileLocation + " to: " + newPrinterDriverkFile);
-                        client.DownloadFile(wiaFileLocation, newPrinterDriverkFile);
+                        _trace.LogMsg("Downloading Printer Driver Update from: " + driverFileLocation + " to: " + newPrinterDriverFile);
+                        client.DownloadFile(driverFileLocation, newPrinterDriverFile);
                     }
                     catch (Exception e)
                     {
-                        _trace.LogError("Unable to download " + wiaFileLocation + " " + e.Message);
-                        throw new Exception(myStringHandler.GetString("ErrUnableToDownload").Replace("%FILE%", wiaFileLocation));
+                        _trace.LogError("Unable to download " + driverFileLocation + " " + e.Message);
+                        throw new Exception(myStringHandler.GetString("ErrUnableToDownload").Replace("%FILE%", driverFileLocation));
                     }
                 }
 
-                unzipDir = Path.GetDirectoryName(newPrinterDriverkFile) + "\\" + Path.GetFileNameWithoutExtension(newPrinterDriverkFile);
-                if (File.Exists(newPrinterDriverkFile))
+                unzipDir = Path.GetDirectoryName(newPrinterDriverFile) + "\\" + Path.GetFileNameWithoutExtension(newPrinterDriverFile);
+                if (File.Exists(newPrinterDriverFile))
                 {
                     backgroundWorkerRunUpdate.ReportProgress(60, myStringHandler.GetString("DriverExtractingUpdate"));
                     MyDeleteDirectory(unzipDir, true);
@@ -618,10 +618,10 @@ namespace SWFWUpdater
                     try
                     {
                         _trace.LogMsg("Unzipping Printer Driver Update to " + unzipDir);
-                        using (var zipInputStream = new ZipInputStream(File.OpenRead(newPrinterDriverkFile)))
+                        using (var zipInputStream = new ZipInputStream(File.OpenRead(newPrinterDriverFile)))
                         {
                             var fz = new FastZip();
-                            fz.ExtractZip(newPrinterDriverkFile, unzipDir, string.Empty);
+                            fz.ExtractZip(newPrinterDriverFile, unzipDir, string.Empty);
                         }
                     }
                     catch (Exception e)
