@@ -1173,8 +1173,7 @@ namespace SWFWUpdater
 
         private bool IsPrinterCommunicating(string printerName)
         {
-            var theStatus = LX500.Instance.GetStatus();
-            return (theStatus != LX500Error.NoStatus);
+            return LX500.Instance.GetStatus() != LX500Error.NoStatus;
         }
 
         private void HandleHyperLinkClick(object sender, RequestNavigateEventArgs e)
